@@ -1,18 +1,17 @@
-// Stand-in for Microsoft's Data Access Application Block: what src/SqlHelper.cs calls.
-using System;
+// Stand-in for Microsoft's Data Access Application Block: the calls of src/SqlHelper.cs.
 using System.Data;
 using System.Data.SqlClient;
 
 namespace Microsoft.ApplicationBlocks.Data
 {
-    public sealed class SqlHelper
+    public class SqlHelper
     {
         #region 方法
         private static T Run<T>(string connectionString, CommandType commandType, string commandText, SqlParameter[] commandParameters, Func<SqlCommand, T> execute)
         {
             SqlCommand command = new SqlCommand(commandText, new SqlConnection(connectionString)) { CommandType = commandType };
             command.Parameters.AddRange(commandParameters ?? new SqlParameter[0]);
-            T result = default(T);
+            T result = default;
             try
             {
                 command.Connection.Open();
@@ -21,7 +20,7 @@ namespace Microsoft.ApplicationBlocks.Data
             finally
             {
                 if (!(result is SqlDataReader))
-                    command.Connection.Dispose(); // a reader closes it itself
+                    command.Connection.Dispose();
             }
         }
 

@@ -1,21 +1,16 @@
-using System;
-using System.IO;
-
 namespace PrintNameTag.LOG
 {
-    /// <summary>
-    /// The program's log: each call appends a line to log.txt beside the program.
-    /// </summary>
+    /// <summary>The program's log: each call appends a line to log.txt beside the program.</summary>
     public static class Log
     {
         #region 方法
-        public static void Error(string message) { Write("ERROR", message); }
+        public static void Error(string message) { Write("ERROR " + message); }
 
-        public static void Info(string message) { Write("INFO", message); }
+        public static void Info(string message) { Write("INFO " + message); }
 
-        private static void Write(string level, string message)
+        private static void Write(string line)
         {
-            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log.txt"), DateTime.Now + " " + level + " " + message + Environment.NewLine);
+            File.AppendAllText(AppContext.BaseDirectory + "log.txt", DateTime.Now + " " + line + Environment.NewLine);
         }
         #endregion
     }
