@@ -1,4 +1,4 @@
-// Stores the names it is given, then prints them back through SqlHelper.
+// Stores the names it is given and prints them back.
 using System.Data.SqlClient;
 using SOLRAZO.PrintNameTag.Business;
 

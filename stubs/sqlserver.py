@@ -70,6 +70,7 @@ class Handler(socketserver.StreamRequestHandler):
             if not head[1] & 1: continue
             body, data = data[int.from_bytes(data[:4], 'little'):], b''  # past ALL_HEADERS
             if head[0] == 0x12: reply = b'\x01\0\x0b\0\x01\x04\0\x0c\0\x01\xff\x02\0'
+            elif head[0] == 6: reply = done(0x20)  # attention
             elif head[0] == 0x10: reply = b'\xe3\x08\0\x07\x05' + NVARCHAR[3:] + b'\0\xad\x0a\0\x01\x74\0\0\x04\0\x10\0\0\0' + done(0)
             else: reply = run(db, body.decode('utf-16-le'), {}) if head[0] == 1 else rpc(db, io.BytesIO(body))
             for i in range(0, len(reply), 4088):

@@ -67,7 +67,7 @@ namespace SOLRAZO.PrintNameTag.Business.Tests
             foreach (SqlDataReader reader in new[] { ExecuteDataReader("SELECT 2 UNION SELECT 4", conn), ExecuteDataReader("Twice", n, conn) })
                 using (reader)
                     Assert.True(reader.Read() && reader.GetInt32(0) == 2 && reader.Read() && reader.GetInt32(0) == 4 && !reader.Read());
-            for (int i = 0; i <= 100; i++) // more than the pool holds: each Close frees one
+            for (int i = 0; i <= 100; i++) // past the pool's 100
                 ExecuteDataReader("SELECT 1", conn).Close();
         }
     }

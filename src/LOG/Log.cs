@@ -1,6 +1,6 @@
 namespace PrintNameTag.LOG
 {
-    /// <summary>The program's log: each call appends a line to log.txt beside the program.</summary>
+    /// <summary>The program's log: each call adds a line to log.txt beside the program.</summary>
     public static class Log
     {
         #region 方法
