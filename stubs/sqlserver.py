@@ -25,7 +25,7 @@ def result_set(cursor):
         out += b'\xd1'
         for kind, v in zip(kinds, row):
             if v is None: out += b'\xff\xff' if kind == NVARCHAR else b'\0'
-            elif kind == NVARCHAR: out += short(len(u16(str(v)))) + u16(str(v))
+            elif kind == NVARCHAR: v = u16(str(v)); out += short(len(v)) + v
             else: out += bytes([kind[1]]) + (struct.pack('<d', v) if kind[0] == 0x6D else v.to_bytes(kind[1], 'little', signed=True))
     return out + done(0x11, 0xC1, len(rows))
 
