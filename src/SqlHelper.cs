@@ -30,7 +30,7 @@ namespace SOLRAZO.PrintNameTag.Business
             if (string.IsNullOrEmpty(storeName))
                 return 0;
             else
-                return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, storeName, pars);
+                return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, storeName, pars);
         }
 
         public static int ExecuteNonQuery(string commandText, string conn)
@@ -40,7 +40,7 @@ namespace SOLRAZO.PrintNameTag.Business
                 if (string.IsNullOrEmpty(commandText))
                     return 0;
                 else
-                    return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, commandText);
+                    return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, commandText);
             }
             catch (Exception ex)
             {
@@ -67,12 +67,12 @@ namespace SOLRAZO.PrintNameTag.Business
         public static object ExecuteScalar(string storeName, System.Data.SqlClient.SqlParameter[] pars, string conn)
         {
             // A null result means no rows; DBNull.Value means the first column was NULL.
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteScalar(conn, CommandType.StoredProcedure, storeName, pars);
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteScalar(conn, CommandType.StoredProcedure, storeName, pars);
         }
 
         public static object ExecuteScalar(string commandText, string conn)
         {
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteScalar(conn, CommandType.Text, commandText);
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteScalar(conn, CommandType.Text, commandText);
         }
         #endregion
 
@@ -88,7 +88,7 @@ namespace SOLRAZO.PrintNameTag.Business
         {
             // Tables[0] throws when the procedure returns no result set; only the first of several
             // result sets is kept.
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, CommandType.StoredProcedure, storeName, pars).Tables[0];
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, CommandType.StoredProcedure, storeName, pars).Tables[0];
         }
         /// <summary>
         /// 执行存储过程并返回一个结果集
@@ -99,7 +99,7 @@ namespace SOLRAZO.PrintNameTag.Business
         /// <returns></returns>
         public static DataSet ExecuteDataSet(string storeName, System.Data.SqlClient.SqlParameter[] pars, string conn)
         {
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, CommandType.StoredProcedure, storeName, pars);
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, CommandType.StoredProcedure, storeName, pars);
         }
         /// <summary>
         /// 执行SQL语句，并返回结果集
@@ -110,7 +110,7 @@ namespace SOLRAZO.PrintNameTag.Business
         public static DataTable ExecuteDataTable(string commandText, string conn)
         {
             //如果包含" ",就认为是查询语句
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, commandText.IndexOf(" ") != -1 ? CommandType.Text : CommandType.StoredProcedure, commandText).Tables[0];
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteDataset(conn, commandText.IndexOf(" ") != -1 ? CommandType.Text : CommandType.StoredProcedure, commandText).Tables[0];
         }
 
         #endregion
@@ -127,7 +127,7 @@ namespace SOLRAZO.PrintNameTag.Business
         {
             // The reader keeps its connection open until it is closed, so the caller must close or
             // dispose it.
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteReader(conn, CommandType.Text, commandText);
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteReader(conn, CommandType.Text, commandText);
         }
 
 
@@ -141,7 +141,7 @@ namespace SOLRAZO.PrintNameTag.Business
         public static SqlDataReader ExecuteDataReader(string storeName, System.Data.SqlClient.SqlParameter[] pars, string conn)
         {
             // Same ownership rule as above: closing the reader releases the connection.
-            return global::Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteReader(conn, CommandType.StoredProcedure, storeName, pars);
+            return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteReader(conn, CommandType.StoredProcedure, storeName, pars);
         }
 
 
