@@ -19,18 +19,18 @@ namespace SOLRAZO.PrintNameTag.Business
         #region 用于执行没有返回结果的SQL语句及存储过程
 
         /// <summary>
-        /// The text runs as CommandType.Text, so storeName must hold SQL text, and pars are bound
+        /// commandText runs as CommandType.Text (SQL text, not a procedure name), and pars are bound
         /// to the @-names in that text. Errors here propagate to the caller, unlike the overload
         /// below.
         /// </summary>
-        public static int ExecuteNonQuery(string storeName, System.Data.SqlClient.SqlParameter[] pars, string conn)
+        public static int ExecuteNonQuery(string commandText, System.Data.SqlClient.SqlParameter[] pars, string conn)
         {
             // A null or empty statement returns 0 without touching the database, so 0 can mean
             // either no rows affected or nothing run.
-            if (string.IsNullOrEmpty(storeName))
+            if (string.IsNullOrEmpty(commandText))
                 return 0;
             else
-                return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, storeName, pars);
+                return Microsoft.ApplicationBlocks.Data.SqlHelper.ExecuteNonQuery(conn, CommandType.Text, commandText, pars);
         }
 
         public static int ExecuteNonQuery(string commandText, string conn)
